@@ -280,9 +280,7 @@ namespace OutlookAddin42010
             BLUETOOTH_SELECT_DEVICE_PARAMS p = new BLUETOOTH_SELECT_DEVICE_PARAMS();
             int ssize = System.Runtime.InteropServices.Marshal.SizeOf(p);
             p.dwSize = (UInt32)ssize;
-            // Major and minor are tested separately, so a reported version of 10.0 takes the
-            // filtered branch.
-            if (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2)      //win8 or server2012
+            if (Environment.OSVersion.Version >= new Version(6, 2))      //win8 or server2012 and later
             {
                 // No class filter is set here. cNumOfClasses keeps its zero default and the list
                 // pointer stays zero.
