@@ -96,9 +96,6 @@ namespace OutlookAddin42010
         /// </summary>
         public bool OnGetContactMenuVisible(Office.IRibbonControl control)
         {
-            string ctlId = control.Id;
-            string typeName = control.GetType().FullName;
-
             if (control.Context is Outlook.Selection)
             {
                 Outlook.Selection olctl = control.Context as Outlook.Selection;
@@ -126,7 +123,6 @@ namespace OutlookAddin42010
         /// </summary>
         public bool OnGetVisible(Office.IRibbonControl control)
         {
-            string ctlId = control.Id;
             bool ret = false;
             if (control.Context is Outlook.Selection)
             {
