@@ -206,8 +206,7 @@ namespace OutlookAddin42010
                 // Each string is freed first, then the pointer array, then the structure.
                 for (int n = 0; n < p_strs.Count; ++n) 
 				{
-                        IntPtr a = p_strs[n];
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(a);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(p_strs[n]);
                 }
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(p.entryIds);
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(pp);
@@ -292,9 +291,9 @@ namespace OutlookAddin42010
 
                 // ulCODMask starts at 0, so the two filters come out as 0x0100 and 0x0200: major
                 // class 1 and major class 2.
-                bcs[0].ulCODMask = (UInt32)(bcs[0].ulCODMask & ~0x1F00) | (UInt32)0x00000100;
+                bcs[0].ulCODMask = (UInt32)(bcs[0].ulCODMask & ~0x1F00) | 0x00000100;
 
-                bcs[1].ulCODMask = (UInt32)(bcs[1].ulCODMask & ~0x1F00) | (UInt32)0x00000200;
+                bcs[1].ulCODMask = (UInt32)(bcs[1].ulCODMask & ~0x1F00) | 0x00000200;
                 // The two pairs sit next to each other in one block, because native code reads
                 // them as an array.
                 p.prgClassOfDevices = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(bcs[0]) * 2);
